@@ -155,9 +155,9 @@ namespace NillToMinOccurs
                         isBuiltInValues = complexType != null && "simpleType".Equals(complexType.Name.LocalName, StringComparison.InvariantCulture);
                     }
 
-                    // A missing maxOccurs is treated like "unbounded", so the occurrence
-                    // attributes are removed only when maxOccurs is present and has another value.
-                    var unbounded = attr2 == null || "unbounded".Equals(attr2.Value, StringComparison.InvariantCulture);
+                    // A missing maxOccurs means 1, so only a present maxOccurs="unbounded" keeps
+                    // the occurrence attributes.
+                    var unbounded = attr2 != null && "unbounded".Equals(attr2.Value, StringComparison.InvariantCulture);
                     if (isBuiltInValues && unbounded == false)
                     {
                         // For simple or built-in types with a bounded maxOccurs, minOccurs is
