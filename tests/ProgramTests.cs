@@ -47,14 +47,9 @@ namespace NillToMinOccurs.Tests
             return "<xs:complexType name=\"Person\"><xs:sequence>" + elements + "</xs:sequence></xs:complexType>";
         }
 
-        private static XElement Element(string fileName, string name)
-        {
-            return XDocument.Load(fileName).Descendants(XS + "element").First(item => (string)item.Attribute("name") == name);
-        }
-
         private static string[] Occurs(string fileName, string name)
         {
-            var element = Element(fileName, name);
+            var element = XDocument.Load(fileName).Descendants(XS + "element").First(item => (string)item.Attribute("name") == name);
             return new[] { (string)element.Attribute("minOccurs"), (string)element.Attribute("maxOccurs"), (string)element.Attribute("nillable") };
         }
 
