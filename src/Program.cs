@@ -67,9 +67,8 @@ namespace NillToMinOccurs
             if (namespacesDone == null)
                 throw new NotSupportedException();
 
-            // Files are matched by file name only, so two schemas with the same name in different
-            // folders are treated as one, and the second is skipped.
-            if (namespacesDone.Count(item => item.EndsWith(Path.GetFileName(fileName))) > 0)
+            // Files are matched by full path, so a schema done once is skipped when imported again.
+            if (namespacesDone.Count(item => Path.GetFullPath(item) == Path.GetFullPath(fileName)) > 0)
                 return;
 
             var xsdFile = new XsdFile(fileName);
@@ -105,10 +104,9 @@ namespace NillToMinOccurs
 
             foreach (var import in xsdFile.ImportedNamespaceElements)
             {
-                var location = XsdFile.GetFileLocation(import);
-                // The location comes straight from schemaLocation, so a relative path resolves
-                // against the current directory, not the importing file's folder; a missing
-                // schemaLocation gives null and makes the load throw.
+                var location = Path.Combine(Path.GetDirectoryName(fileName), XsdFile.GetFileLocation(import));
+                // A relative schemaLocation resolves against the importing file's folder; a missing
+                // schemaLocation gives null and makes the run throw.
                 CancelNillable(location, namespacesDone);
             }
         }
@@ -123,7 +121,7 @@ namespace NillToMinOccurs
             if (namespacesDone == null)
                 throw new NotSupportedException();
 
-            if (namespacesDone.Count(item => item.EndsWith(Path.GetFileName(fileName))) > 0)
+            if (namespacesDone.Count(item => Path.GetFullPath(item) == Path.GetFullPath(fileName)) > 0)
                 return;
 
             var xsdFile = new XsdFile(fileName);
@@ -135,7 +133,9 @@ namespace NillToMinOccurs
                     var attr2 = inner.Attributes().FirstOrDefault(item => "maxOccurs".Equals(item.Name.ToString(), StringComparison.InvariantCulture));
                     var attr3 = inner.Attributes().FirstOrDefault(item => "nillable".Equals(item.Name.ToString(), StringComparison.InvariantCulture));
                     var typeAttribute = inner.Attributes().FirstOrDefault(item => "type".Equals(item.Name.ToString(), StringComparison.InvariantCulture));
-                    if (attr != null && attr.Value == "0")
+                    // nillable is allowed only on a local element declaration, not on a reference,
+                    // wildcard, group or nested particle.
+                    if (attr != null && attr.Value == "0" && "element".Equals(inner.Name.LocalName, StringComparison.InvariantCulture) && inner.Attribute("ref") == null)
                     {
                         if (attr3 != null) 
                             attr3.Value = "true";
@@ -174,7 +174,7 @@ namespace NillToMinOccurs
 
             foreach (var import in xsdFile.ImportedNamespaceElements)
             {
-                var location = XsdFile.GetFileLocation(import);
+                var location = Path.Combine(Path.GetDirectoryName(fileName), XsdFile.GetFileLocation(import));
                 RestoreNillable(location, namespacesDone);
             }                        
         }

@@ -69,41 +69,44 @@ namespace NillToMinOccurs.Tests
         [Fact]
         public void CancelNillableFollowsImportsAndEndsOnCycle()
         {
-            Write("a.xsd", "<xs:import namespace=\"urn:b\" schemaLocation=\"b.xsd\" />" + Sequence(
+            Write("ab.xsd", "<xs:import namespace=\"urn:b\" schemaLocation=\"b.xsd\" />" + Sequence(
                 "<xs:element name=\"Name\" type=\"xs:string\" nillable=\"true\" />" +
                 "<xs:element name=\"Age\" type=\"xs:int\" nillable=\"false\" />"));
-            Write("b.xsd", "<xs:import namespace=\"urn:test\" schemaLocation=\"a.xsd\" />" + Sequence(
+            Write("b.xsd", "<xs:import namespace=\"urn:test\" schemaLocation=\"ab.xsd\" />" + Sequence(
                 "<xs:element name=\"City\" type=\"xs:string\" minOccurs=\"1\" nillable=\"true\" />"), "urn:b");
 
-            var output = Run("a.xsd");
+            var output = Run("ab.xsd");
 
             Assert.DoesNotContain("Error", output);
-            Assert.Equal(new[] { "0", null, null }, Occurs("a.xsd", "Name"));
-            Assert.Equal(new[] { null, null, "false" }, Occurs("a.xsd", "Age"));
+            Assert.Equal(new[] { "0", null, null }, Occurs("ab.xsd", "Name"));
+            Assert.Equal(new[] { null, null, "false" }, Occurs("ab.xsd", "Age"));
             Assert.Equal(new[] { "0", null, null }, Occurs("b.xsd", "City"));
         }
 
         [Fact]
         public void RestoreNillableDropsBoundedOccursOfSimpleTypesAndFollowsImports()
         {
-            Write("a.xsd", "<xs:import namespace=\"urn:b\" schemaLocation=\"b.xsd\" />" +
+            Write("ab.xsd", "<xs:import namespace=\"urn:b\" schemaLocation=\"b.xsd\" />" +
                 "<xs:simpleType name=\"Code\"><xs:restriction base=\"xs:string\" /></xs:simpleType>" + Sequence(
                 "<xs:element name=\"Name\" type=\"xs:string\" minOccurs=\"0\" maxOccurs=\"1\" />" +
                 "<xs:element name=\"Code\" type=\"Code\" minOccurs=\"0\" maxOccurs=\"1\" />" +
                 "<xs:element name=\"Born\" type=\"xs:date\" minOccurs=\"0\" />" +
                 "<xs:element name=\"Tags\" type=\"xs:string\" minOccurs=\"0\" maxOccurs=\"unbounded\" />" +
-                "<xs:element name=\"Friend\" type=\"Person\" minOccurs=\"0\" maxOccurs=\"1\" />"));
+                "<xs:element name=\"Friend\" type=\"Person\" minOccurs=\"0\" maxOccurs=\"1\" />" +
+                "<xs:element ref=\"Extra\" minOccurs=\"0\" /><xs:any minOccurs=\"0\" />"));
             Write("b.xsd", Sequence("<xs:element name=\"City\" type=\"Place\" minOccurs=\"0\" />"), "urn:b");
 
-            var output = Run("a.xsd", "-r");
+            var output = Run("ab.xsd", "-r");
 
             Assert.DoesNotContain("Error", output);
-            Assert.Equal(new[] { null, null, "true" }, Occurs("a.xsd", "Name"));
-            Assert.Equal(new[] { null, null, "true" }, Occurs("a.xsd", "Code"));
-            Assert.Equal(new[] { null, null, "true" }, Occurs("a.xsd", "Born"));
-            Assert.Equal(new[] { "0", "unbounded", "true" }, Occurs("a.xsd", "Tags"));
-            Assert.Equal(new[] { "0", "1", "true" }, Occurs("a.xsd", "Friend"));
+            Assert.Equal(new[] { null, null, "true" }, Occurs("ab.xsd", "Name"));
+            Assert.Equal(new[] { null, null, "true" }, Occurs("ab.xsd", "Code"));
+            Assert.Equal(new[] { null, null, "true" }, Occurs("ab.xsd", "Born"));
+            Assert.Equal(new[] { "0", "unbounded", "true" }, Occurs("ab.xsd", "Tags"));
+            Assert.Equal(new[] { "0", "1", "true" }, Occurs("ab.xsd", "Friend"));
             Assert.Equal(new[] { "0", null, "true" }, Occurs("b.xsd", "City"));
+            Assert.All(XDocument.Load("ab.xsd").Descendants().Where(item => item.Name != XS + "element" || item.Attribute("ref") != null),
+                item => Assert.Null(item.Attribute("nillable")));
         }
 
         [Fact]
