@@ -78,21 +78,21 @@ namespace NillToMinOccurs
                 {
                     // Attribute names are matched on the full XName, so only unprefixed,
                     // no-namespace minOccurs and nillable attributes are seen here.
-                    var attr = inner.Attributes().FirstOrDefault(item => "minOccurs".Equals(item.Name.ToString(), StringComparison.InvariantCulture));
-                    var attr2 = inner.Attributes().FirstOrDefault(item => "nillable".Equals(item.Name.ToString(), StringComparison.InvariantCulture));
+                    var minOccursAttribute = inner.Attributes().FirstOrDefault(item => "minOccurs".Equals(item.Name.ToString(), StringComparison.InvariantCulture));
+                    var nillableAttribute = inner.Attributes().FirstOrDefault(item => "nillable".Equals(item.Name.ToString(), StringComparison.InvariantCulture));
 
                     // Only the exact string "true" counts; "1", which XSD also accepts, leaves the
                     // element untouched.
-                    if (attr2 != null && "true".Equals(attr2.Value, StringComparison.InvariantCulture))
+                    if (nillableAttribute != null && "true".Equals(nillableAttribute.Value, StringComparison.InvariantCulture))
                     {
-                        if (attr != null)
-                            attr.Value = "0";
+                        if (minOccursAttribute != null)
+                            minOccursAttribute.Value = "0";
                         else
                             inner.Add(new XAttribute("minOccurs", "0"));
 
                         // nillable is removed only after minOccurs is set, so each converted
                         // element ends with minOccurs="0" and no nillable attribute.
-                        attr2.Remove();
+                        nillableAttribute.Remove();
                     }                    
                 }
             }            
@@ -129,16 +129,16 @@ namespace NillToMinOccurs
             {
                 foreach (var inner in element.Elements())
                 {
-                    var attr = inner.Attributes().FirstOrDefault(item => "minOccurs".Equals(item.Name.ToString(), StringComparison.InvariantCulture));
-                    var attr2 = inner.Attributes().FirstOrDefault(item => "maxOccurs".Equals(item.Name.ToString(), StringComparison.InvariantCulture));
-                    var attr3 = inner.Attributes().FirstOrDefault(item => "nillable".Equals(item.Name.ToString(), StringComparison.InvariantCulture));
+                    var minOccursAttribute = inner.Attributes().FirstOrDefault(item => "minOccurs".Equals(item.Name.ToString(), StringComparison.InvariantCulture));
+                    var maxOccursAttribute = inner.Attributes().FirstOrDefault(item => "maxOccurs".Equals(item.Name.ToString(), StringComparison.InvariantCulture));
+                    var nillableAttribute = inner.Attributes().FirstOrDefault(item => "nillable".Equals(item.Name.ToString(), StringComparison.InvariantCulture));
                     var typeAttribute = inner.Attributes().FirstOrDefault(item => "type".Equals(item.Name.ToString(), StringComparison.InvariantCulture));
                     // nillable is allowed only on a local element declaration, not on a reference,
                     // wildcard, group or nested particle.
-                    if (attr != null && attr.Value == "0" && "element".Equals(inner.Name.LocalName, StringComparison.InvariantCulture) && inner.Attribute("ref") == null)
+                    if (minOccursAttribute != null && minOccursAttribute.Value == "0" && "element".Equals(inner.Name.LocalName, StringComparison.InvariantCulture) && inner.Attribute("ref") == null)
                     {
-                        if (attr3 != null) 
-                            attr3.Value = "true";
+                        if (nillableAttribute != null) 
+                            nillableAttribute.Value = "true";
                         else
                             inner.Add(new XAttribute("nillable", "true"));
                     }
@@ -157,14 +157,14 @@ namespace NillToMinOccurs
 
                     // A missing maxOccurs means 1, so only a present maxOccurs="unbounded" keeps
                     // the occurrence attributes.
-                    var unbounded = attr2 != null && "unbounded".Equals(attr2.Value, StringComparison.InvariantCulture);
+                    var unbounded = maxOccursAttribute != null && "unbounded".Equals(maxOccursAttribute.Value, StringComparison.InvariantCulture);
                     if (isBuiltInValues && unbounded == false)
                     {
                         // For simple or built-in types with a bounded maxOccurs, minOccurs is
                         // dropped as well, including a minOccurs="0" that the step above has just
                         // paired with nillable.
-                        if (attr != null) attr.Remove();
-                        if (attr2 != null) attr2.Remove();
+                        if (minOccursAttribute != null) minOccursAttribute.Remove();
+                        if (maxOccursAttribute != null) maxOccursAttribute.Remove();
                     }
                 }
             }            
