@@ -62,13 +62,13 @@ namespace NillToMinOccurs
             CancelNillable(fileName, new List<string>());
         }
 
-        private static void CancelNillable(string fileName, List<string> namespacesDone)
+        private static void CancelNillable(string fileName, List<string> filesDone)
         {
-            if (namespacesDone == null)
+            if (filesDone == null)
                 throw new NotSupportedException();
 
             // Files are matched by full path, so a schema done once is skipped when imported again.
-            if (namespacesDone.Count(item => Path.GetFullPath(item) == Path.GetFullPath(fileName)) > 0)
+            if (filesDone.Count(item => Path.GetFullPath(item) == Path.GetFullPath(fileName)) > 0)
                 return;
 
             var xsdFile = new XsdFile(fileName);
@@ -100,14 +100,14 @@ namespace NillToMinOccurs
 
             // The file is recorded only after it is saved, so a cycle of imports stops on the
             // second visit instead of recursing forever.
-            namespacesDone.Add(fileName);
+            filesDone.Add(fileName);
 
             foreach (var import in xsdFile.ImportedNamespaceElements)
             {
                 var location = Path.Combine(Path.GetDirectoryName(fileName), XsdFile.GetFileLocation(import));
                 // A relative schemaLocation resolves against the importing file's folder; a missing
                 // schemaLocation gives null and makes the run throw.
-                CancelNillable(location, namespacesDone);
+                CancelNillable(location, filesDone);
             }
         }
 
@@ -116,12 +116,12 @@ namespace NillToMinOccurs
             RestoreNillable(fileName, new List<string>());
         }
 
-        private static void RestoreNillable(string fileName, List<string> namespacesDone)
+        private static void RestoreNillable(string fileName, List<string> filesDone)
         {
-            if (namespacesDone == null)
+            if (filesDone == null)
                 throw new NotSupportedException();
 
-            if (namespacesDone.Count(item => Path.GetFullPath(item) == Path.GetFullPath(fileName)) > 0)
+            if (filesDone.Count(item => Path.GetFullPath(item) == Path.GetFullPath(fileName)) > 0)
                 return;
 
             var xsdFile = new XsdFile(fileName);
@@ -170,12 +170,12 @@ namespace NillToMinOccurs
             }            
             xsdFile.Save();
 
-            namespacesDone.Add(fileName);
+            filesDone.Add(fileName);
 
             foreach (var import in xsdFile.ImportedNamespaceElements)
             {
                 var location = Path.Combine(Path.GetDirectoryName(fileName), XsdFile.GetFileLocation(import));
-                RestoreNillable(location, namespacesDone);
+                RestoreNillable(location, filesDone);
             }                        
         }
 
