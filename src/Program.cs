@@ -72,7 +72,7 @@ namespace NillToMinOccurs
                 return;
 
             var xsdFile = new XsdFile(fileName);
-            foreach (var element in xsdFile.GetComplexTypeElements)
+            foreach (var element in xsdFile.SequenceElements)
             {
                 foreach (var inner in element.Elements())
                 {
@@ -125,7 +125,7 @@ namespace NillToMinOccurs
                 return;
 
             var xsdFile = new XsdFile(fileName);
-            foreach (var element in xsdFile.GetComplexTypeElements)
+            foreach (var element in xsdFile.SequenceElements)
             {
                 foreach (var inner in element.Elements())
                 {

@@ -41,7 +41,7 @@ namespace NillToMinOccurs
             } 
         }
         
-        public IEnumerable<XElement> GetComplexTypeElements
+        public IEnumerable<XElement> SequenceElements
         {
             get 
             {
