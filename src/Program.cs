@@ -151,8 +151,8 @@ namespace NillToMinOccurs
                         // Only top-level definitions of this file are searched, by exact name; a
                         // prefixed type such as "tns:Foo" or one defined in an imported schema is
                         // not found and is treated as not built in.
-                        var complexType = xsdFile.Root.Elements().FirstOrDefault(item => IsElementAttributeName(item, typeAttribute.Value));
-                        isBuiltInValues = complexType != null && "simpleType".Equals(complexType.Name.LocalName, StringComparison.InvariantCulture);
+                        var typeDefinition = xsdFile.Root.Elements().FirstOrDefault(item => IsElementAttributeName(item, typeAttribute.Value));
+                        isBuiltInValues = typeDefinition != null && "simpleType".Equals(typeDefinition.Name.LocalName, StringComparison.InvariantCulture);
                     }
 
                     // A missing maxOccurs means 1, so only a present maxOccurs="unbounded" keeps
